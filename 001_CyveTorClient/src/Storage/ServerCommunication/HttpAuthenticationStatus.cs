@@ -1,0 +1,9 @@
+namespace CyveTor.Client.Storage.ServerCommunication
+{
+    public enum HttpAuthenticationStatus
+    {
+        Success,
+        InvalidCredentials,
+        UnsupportedAuthenticationMethod
+    }
+}

@@ -1,0 +1,11 @@
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace CyveTor.Client.Storage.SslCertificates
+{
+    public interface ISslCertificateExceptionDatabase
+    {
+        Task<SslCertificateException> GetAsync(string certificateThumbprint, CancellationToken cancellationToken);
+        Task<SslCertificateException> SaveAsync(SslCertificateException sslCertificateException, CancellationToken cancellationToken);
+    }
+}

@@ -1,0 +1,8 @@
+namespace CyveTor.Client.Storage.Synchronization
+{
+    public enum TimelineSynchronizationDirection
+    {
+        Both,
+        LocalToRemote
+    }
+}

@@ -1,0 +1,10 @@
+namespace CyveTor.Client.Synchronization
+{
+    public enum TimelineStatusChangeType
+    {
+        Started,
+        Completed,
+        ProgressChanged,
+        ErrorOccured
+    }
+}

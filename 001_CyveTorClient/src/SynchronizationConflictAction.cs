@@ -1,0 +1,8 @@
+namespace CyveTor.Client
+{
+    public enum SynchronizationConflictAction
+    {
+        Republish,
+        Merge
+    }
+}

@@ -1,0 +1,40 @@
+using Shared.Storage.Timelines.ChangeLogs.Schema;
+using Oblatix.ManicTime.Shared.SystemInformation;
+
+namespace CyveTor.Client
+{
+	public class TimelineSynchronizationState
+	{
+		public string TimelineKey { get; }
+		public string TimelineName { get; }
+		public SystemEnvironment HomeEnvironment { get; }
+		public ChangeLogSchemaType SchemaType { get; }
+		public ManicTime.Storage.RandomSequence? LastPublicChangeId { get; }
+		public int PrivateChangeCount { get; }
+		public ManicTime.Storage.RandomSequence? LastGarbageCollectedChangeId { get; }
+		public bool IsMaster { get; }
+		public Shared.Storage.Timelines.TimelineUpdateProtocol? UpdateProtocol { get; }
+
+		public TimelineSynchronizationState(
+			string timelineKey,
+			string timelineName,
+			SystemEnvironment homeEnvironment,
+			ChangeLogSchemaType schemaType,
+			ManicTime.Storage.RandomSequence? lastPublicChangeId,
+			int privateChangeCount,
+			ManicTime.Storage.RandomSequence? lastGarbageCollectedChangeId,
+			bool isMaster,
+			Shared.Storage.Timelines.TimelineUpdateProtocol? updateProtocol)
+		{
+			TimelineKey = timelineKey;
+			TimelineName = timelineName;
+			HomeEnvironment = homeEnvironment;
+			SchemaType = schemaType;
+			LastPublicChangeId = lastPublicChangeId;
+			PrivateChangeCount = privateChangeCount;
+			LastGarbageCollectedChangeId = lastGarbageCollectedChangeId;
+			IsMaster = isMaster;
+			UpdateProtocol = updateProtocol;
+		}
+	}
+}

@@ -1,0 +1,89 @@
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlServerCe;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Threading.Tasks;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Database;
+using Finkit.ManicTime.Shared.Json;
+using Finkit.ManicTime.Shared.Profiling;
+using CyveTor.Client.Win.Migrator.Commands.Migrate.Source.Server;
+using CyveTor.Client.Win.Migrator.Commands.Migrate.Source.TagShortcuts;
+using CyveTor.Client.Win.Migrator.Commands.Migrate.Source.TagSource;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
+{
+  public partial class SourceDatabaseReader
+  {
+    /// <summary>
+    /// Runs lazily: no connection opens until the caller starts enumerating, and the connection and
+    /// profiler scope stay open until enumeration ends or the enumerator is disposed.
+    /// </summary>
+    private IEnumerable<SourceTagShortcut> EnumerateTagShortcuts(
+      CancellationToken cancellationToken)
+    {
+      using (Profiler.Task("Read tagShortcuts from source database", (string) null))
+      {
+        using (SqlCeConnection sqlCeConnection = this.CreateConnection(cancellationToken))
+        {
+          // Cancellation is checked once here, before the query runs. Rows are not checked one by
+          // one in this method.
+          cancellationToken.ThrowIfCancellationRequested();
+          string sql = "SELECT value from KeyValue where section = 'ClientTagSpeedKeys'";
+          foreach (object[] objArray in ((IEnumerable<object[]>) ((IDbConnection) sqlCeConnection).EnumerateValues(sql, new KeyValuePair<string, object>[0])))
+          {
+            string str = objArray[0].AsString();
+            yield return JsonConvert.DeserializeObject<SourceTagShortcut>(str, JsonSettings.Default);
+          }
+        }
+      }
+    }
+
+    private IEnumerable<SourceTagSourceInstanceDocument> EnumerateTagSourceInstanceDocuments(
+      CancellationToken cancellationToken)
+    {
+      using (Profiler.Task("Read tagSourceInstanceDocuments from source database", (string) null))
+      {
+        using (SqlCeConnection sqlCeConnection = this.CreateConnection(cancellationToken))
+        {
+          cancellationToken.ThrowIfCancellationRequested();
+          // Deleted instances are skipped here, but the cache query has no such filter.
+          string sql = "SELECT Document, DocumentId FROM TagSourceInstance WHERE IsDeleted = 0";
+          foreach (object[] objArray in ((IEnumerable<object[]>) ((IDbConnection) sqlCeConnection).EnumerateValues(sql, new KeyValuePair<string, object>[0])))
+          {
+            string str = objArray[0].AsString();
+            SourceTagSourceInstanceDocument sourceTagSourceInstanceDocument = JsonConvert.DeserializeObject<SourceTagSourceInstanceDocument>(str, JsonSettings.Default);
+            // The id comes from the table column and is set after deserializing, so it replaces
+            // any id value the JSON held.
+            sourceTagSourceInstanceDocument.DocumentId = objArray[1].AsInt32();
+            yield return sourceTagSourceInstanceDocument;
+          }
+        }
+      }
+    }
+
+    private IEnumerable<SourceTagSourceInstanceCacheDocument> EnumerateTagSourceInstanceCacheDocuments(
+      CancellationToken cancellationToken)
+    {
+      using (Profiler.Task("Read tagSourceInstanceCacheDocuments from source database", (string) null))
+      {
+        using (SqlCeConnection sqlCeConnection = this.CreateConnection(cancellationToken))
+        {
+          cancellationToken.ThrowIfCancellationRequested();
+          string sql = "SELECT Document, TagSourceInstanceId FROM TagSourceInstanceCache";
+          foreach (object[] objArray in ((IEnumerable<object[]>) ((IDbConnection) sqlCeConnection).EnumerateValues(sql, new KeyValuePair<string, object>[0])))
+          {
+            SourceTagSourceInstanceCacheDocument instanceCacheDocument = JsonConvert.DeserializeObject<SourceTagSourceInstanceCacheDocument>(objArray[0].ToString(), JsonSettings.Default);
+            // The instance id comes from the column, overriding any value the JSON held.
+            instanceCacheDocument.TagSourceInstanceId = objArray[1].AsInt32();
+            yield return instanceCacheDocument;
+          }
+        }
+      }
+    }
+  }
+}
