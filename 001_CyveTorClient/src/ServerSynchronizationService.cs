@@ -8,11 +8,11 @@ using System.Threading.Tasks;
 using CyveTor.Client.Licensing;
 using CyveTor.Client.Storage.Synchronization;
 using CyveTor.Client.Synchronization;
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.AsyncHelpers;
-using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Shared.Logging;
-using Oblatix.ManicTime.Shared.Profiling;
+using Oblatix.CyveTor.Shared;
+using Oblatix.CyveTor.Shared.AsyncHelpers;
+using Oblatix.CyveTor.Shared.Helpers;
+using Oblatix.CyveTor.Shared.Logging;
+using Oblatix.CyveTor.Shared.Profiling;
 
 namespace CyveTor.Client
 {
@@ -52,7 +52,7 @@ namespace CyveTor.Client
 				using var serverTimelinesLock = await _lock.LockAsync(server!.Id, CancellationToken.None).ConfigureAwait(false);
 
 				var synchronizationDirection = server.ServerType == SettingsServerType.NewServer
-					? TimelineSynchronizationDirection.TwoWay
+					? TimelineSynchronizationDirection.Both
 					: TimelineSynchronizationDirection.LocalToRemote;
 
 				foreach (var timeline in server.Timelines!)

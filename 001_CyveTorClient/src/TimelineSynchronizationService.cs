@@ -4,9 +4,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using CyveTor.Client.Storage.Synchronization;
 using CyveTor.Client.Synchronization;
-using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Shared.Logging;
-using Oblatix.ManicTime.Shared.Profiling;
+using Oblatix.CyveTor.Shared.Helpers;
+using Oblatix.CyveTor.Shared.Logging;
+using Oblatix.CyveTor.Shared.Profiling;
 using Shared.Storage.Timelines.ChangeLogs;
 
 namespace CyveTor.Client
@@ -371,7 +371,7 @@ namespace CyveTor.Client
 			}
 		}
 
-		private bool IsGarbageCollectedChangeIdValid(ManicTime.Storage.RandomSequence? targetLastChangeId, ManicTime.Storage.RandomSequence? sourceLastLocalGarbageCollectedChangeId) =>
+		private bool IsGarbageCollectedChangeIdValid(CyveTor.Storage.RandomSequence? targetLastChangeId, CyveTor.Storage.RandomSequence? sourceLastLocalGarbageCollectedChangeId) =>
 			targetLastChangeId == null
 				|| sourceLastLocalGarbageCollectedChangeId == null
 				|| Equals(sourceLastLocalGarbageCollectedChangeId, targetLastChangeId)

@@ -1,5 +1,5 @@
 using Shared.Storage.Timelines.ChangeLogs.Schema;
-using Oblatix.ManicTime.Shared.SystemInformation;
+using Oblatix.CyveTor.Shared.SystemInformation;
 
 namespace CyveTor.Client
 {
@@ -9,9 +9,9 @@ namespace CyveTor.Client
 		public string TimelineName { get; }
 		public SystemEnvironment HomeEnvironment { get; }
 		public ChangeLogSchemaType SchemaType { get; }
-		public ManicTime.Storage.RandomSequence? LastPublicChangeId { get; }
+		public CyveTor.Storage.RandomSequence? LastPublicChangeId { get; }
 		public int PrivateChangeCount { get; }
-		public ManicTime.Storage.RandomSequence? LastGarbageCollectedChangeId { get; }
+		public CyveTor.Storage.RandomSequence? LastGarbageCollectedChangeId { get; }
 		public bool IsMaster { get; }
 		public Shared.Storage.Timelines.TimelineUpdateProtocol? UpdateProtocol { get; }
 
@@ -20,9 +20,9 @@ namespace CyveTor.Client
 			string timelineName,
 			SystemEnvironment homeEnvironment,
 			ChangeLogSchemaType schemaType,
-			ManicTime.Storage.RandomSequence? lastPublicChangeId,
+			CyveTor.Storage.RandomSequence? lastPublicChangeId,
 			int privateChangeCount,
-			ManicTime.Storage.RandomSequence? lastGarbageCollectedChangeId,
+			CyveTor.Storage.RandomSequence? lastGarbageCollectedChangeId,
 			bool isMaster,
 			Shared.Storage.Timelines.TimelineUpdateProtocol? updateProtocol)
 		{

@@ -1,4 +1,4 @@
-using Oblatix.ManicTime.Shared.Helpers;
+using Oblatix.CyveTor.Shared.Helpers;
 
 namespace CyveTor.Client.TagCombinations
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Shared;
+using Oblatix.CyveTor.Shared;
 using Shared.Storage.Caching;
 
 namespace CyveTor.Client.TagCombinations

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.DocumentTracking;
-using Oblatix.ManicTime.Shared.Helpers;
+using Oblatix.CyveTor.Shared;
+using Oblatix.CyveTor.Shared.DocumentTracking;
+using Oblatix.CyveTor.Shared.Helpers;
 
 namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
 {

@@ -1,6 +1,6 @@
-using Finkit.ManicTime.Shared;
-using Finkit.ManicTime.Shared.Database;
-using Finkit.ManicTime.Shared.Profiling;
+using Oblatix.CyveTor.Shared;
+using Oblatix.CyveTor.Shared.Database;
+using Oblatix.CyveTor.Shared.Profiling;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlServerCe;
@@ -13,7 +13,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
         public IEnumerable<SourceTimeline> ReadTimelines(CancellationToken cancellationToken)
         {
             using (Profiler.Task(A.c2f8b0d4a4c998183db5285d993e37005.c204b18601a940f2d76b296da36b1f13e(8315), null))
-            using (SqlCeConnection sqlCeConnection = Connect(cancellationToken))
+            using (SqlCeConnection sqlCeConnection = CreateConnection(cancellationToken))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 foreach (object[] array in ((IDbConnection)sqlCeConnection).EnumerateValues(A.c2f8b0d4a4c998183db5285d993e37005.c204b18601a940f2d76b296da36b1f13e(8354), new KeyValuePair<string, object>[0]))
@@ -28,7 +28,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
         public IEnumerable<SourceFolder> EnumerateFolders(int timelineId, CancellationToken cancellationToken)
         {
             using (Profiler.Task(A.c2f8b0d4a4c998183db5285d993e37005.c204b18601a940f2d76b296da36b1f13e(8680), null))
-            using (SqlCeConnection sqlCeConnection = Connect(cancellationToken))
+            using (SqlCeConnection sqlCeConnection = CreateConnection(cancellationToken))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 string query = string.Format(A.c2f8b0d4a4c998183db5285d993e37005.c204b18601a940f2d76b296da36b1f13e(8715), timelineId);
@@ -44,7 +44,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
         public IEnumerable<SourceFolder> EnumerateFolders(int[] folderListIds, CancellationToken cancellationToken)
         {
             using (Profiler.Task(A.c2f8b0d4a4c998183db5285d993e37005.c204b18601a940f2d76b296da36b1f13e(8680), null))
-            using (SqlCeConnection sqlCeConnection = Connect(cancellationToken))
+            using (SqlCeConnection sqlCeConnection = CreateConnection(cancellationToken))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 string arg = string.Join(A.c2f8b0d4a4c998183db5285d993e37005.c204b18601a940f2d76b296da36b1f13e(1605), (IEnumerable<int>)folderListIds);

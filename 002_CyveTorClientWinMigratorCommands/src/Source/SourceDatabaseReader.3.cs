@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using Finkit.ManicTime.Shared;
-using Finkit.ManicTime.Shared.Database;
-using Finkit.ManicTime.Shared.Profiling;
+using Oblatix.CyveTor.Shared;
+using Oblatix.CyveTor.Shared.Database;
+using Oblatix.CyveTor.Shared.Profiling;
 
 namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
 {
@@ -13,7 +13,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
         public IEnumerable<SourceGroup> ReadGroups(int[] groupIds, CancellationToken cancellationToken)
         {
             using (Profiler.Task("SourceDatabaseReader.ReadGroups", null))
-            using (var conn = OpenClosedConnection(cancellationToken))
+            using (var conn = CreateConnection(cancellationToken))
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
@@ -34,7 +34,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
         public IEnumerable<SourceFolder> ReadFolders(string[] groupKeys, CancellationToken cancellationToken)
         {
             using (Profiler.Task("SourceDatabaseReader.ReadFolders", null))
-            using (var conn = OpenClosedConnection(cancellationToken))
+            using (var conn = CreateConnection(cancellationToken))
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
@@ -54,7 +54,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
         public IEnumerable<SourceGroup> ReadGroups(string[] groupKeys, CancellationToken cancellationToken)
         {
             using (Profiler.Task("SourceDatabaseReader.ReadGroups", null))
-            using (var conn = OpenClosedConnection(cancellationToken))
+            using (var conn = CreateConnection(cancellationToken))
             {
                 cancellationToken.ThrowIfCancellationRequested();
 

@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using System.Data.SqlServerCe;
 using System.Threading;
-using Oblatix.ManicTime.Shared.Database;
-using Oblatix.ManicTime.Shared.Profiling;
+using Oblatix.CyveTor.Shared.Database;
+using Oblatix.CyveTor.Shared.Profiling;
 using CyveTor.Client.Win.Migrator.Commands.Migrate.Source.Statistics;
 
 namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
@@ -20,7 +20,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
         public IEnumerable<SourceDbTopStatistics> TopStatisticses(CancellationToken cancellationToken)
         {
             using (Profiler.Task("SourceDatabaseReader.GroupStatistics"))
-            using (var connection = OpenConnection(cancellationToken))
+            using (var connection = CreateConnection(cancellationToken))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 var sql = @"SELECT
@@ -50,7 +50,7 @@ FROM TopStatistics";
         public IEnumerable<SourceDbGroupStatistics> GroupStatisticses(CancellationToken cancellationToken)
         {
             using (Profiler.Task("SourceDatabaseReader.GroupStatistics"))
-            using (var connection = OpenConnection(cancellationToken))
+            using (var connection = CreateConnection(cancellationToken))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 var sql = @"SELECT
@@ -74,7 +74,7 @@ FROM GroupStatistics";
         public IEnumerable<SourceDbGroupStatisticsGroup> GroupStatisticsGroups(CancellationToken cancellationToken)
         {
             using (Profiler.Task("SourceDatabaseReader.GroupStatisticsGroup"))
-            using (var connection = OpenConnection(cancellationToken))
+            using (var connection = CreateConnection(cancellationToken))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 var sql = @"SELECT

@@ -1,10 +1,10 @@
 using System.Collections.Generic;
 using System.Data.SqlServerCe;
 using System.Threading;
-using Finkit.ManicTime.Shared;
-using Finkit.ManicTime.Shared.Database;
-using Finkit.ManicTime.Shared.Json;
-using Finkit.ManicTime.Shared.Profiling;
+using Oblatix.CyveTor.Shared;
+using Oblatix.CyveTor.Shared.Database;
+using Oblatix.CyveTor.Shared.Json;
+using Oblatix.CyveTor.Shared.Profiling;
 using CyveTor.Client.Win.Migrator.Commands.Migrate.Source.Statistics;
 using CyveTor.Client.Win.Migrator.Commands.Migrate.Source.Timesheets;
 using Newtonsoft.Json;
@@ -21,7 +21,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
         public IEnumerable<SourceDbStatistics> EnumerateStatistics(CancellationToken cancellationToken)
         {
             using (Profiler.Task("EnumerateStatistics"))
-            using (var connection = OpenConnection(cancellationToken))
+            using (var connection = CreateConnection(cancellationToken))
             {
                 // Checked again after opening so a cancellation during the open stops before the
                 // query runs.
@@ -55,7 +55,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
         public IEnumerable<SourceDbStatisticsGroup> EnumerateStatisticsGrops(CancellationToken cancellationToken)
         {
             using (Profiler.Task("EnumerateStatisticsGrops"))
-            using (var connection = OpenConnection(cancellationToken))
+            using (var connection = CreateConnection(cancellationToken))
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
@@ -86,7 +86,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
         public IEnumerable<SourceTimeSheet> EnumerateTimesheets(CancellationToken cancellationToken)
         {
             using (Profiler.Task("EnumerateTimesheets"))
-            using (var connection = OpenConnection(cancellationToken))
+            using (var connection = CreateConnection(cancellationToken))
             {
                 cancellationToken.ThrowIfCancellationRequested();
 

@@ -2,10 +2,10 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlServerCe;
 using System.Threading;
-using Finkit.ManicTime.Shared;
-using Finkit.ManicTime.Shared.Database;
-using Finkit.ManicTime.Shared.Json;
-using Finkit.ManicTime.Shared.Profiling;
+using Oblatix.CyveTor.Shared;
+using Oblatix.CyveTor.Shared.Database;
+using Oblatix.CyveTor.Shared.Json;
+using Oblatix.CyveTor.Shared.Profiling;
 using CyveTor.Client.Win.Migrator.Commands.Migrate.Source.Server;
 using Newtonsoft.Json;
 
@@ -21,7 +21,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
         public IEnumerable<SourceServer> ReadServers(CancellationToken cancellationToken)
         {
             using (Profiler.Task(A.c2f8b0d4a4c998183db5285d993e37005.c204b18601a940f2d76b296da36b1f13e(12371)))
-            using (SqlCeConnection connection = OpenConnection(cancellationToken))
+            using (SqlCeConnection connection = CreateConnection(cancellationToken))
             {
                 // The token is checked once after opening, not between rows.
                 cancellationToken.ThrowIfCancellationRequested();
@@ -47,7 +47,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
         public IEnumerable<SourceServerDocument> ReadServerDocuments(CancellationToken cancellationToken)
         {
             using (Profiler.Task(A.c2f8b0d4a4c998183db5285d993e37005.c204b18601a940f2d76b296da36b1f13e(12610)))
-            using (SqlCeConnection connection = OpenConnection(cancellationToken))
+            using (SqlCeConnection connection = CreateConnection(cancellationToken))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 string query = A.c2f8b0d4a4c998183db5285d993e37005.c204b18601a940f2d76b296da36b1f13e(12673);
@@ -65,7 +65,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
         public IEnumerable<SourceTimelineShare> ReadTimelineShares(CancellationToken cancellationToken)
         {
             using (Profiler.Task(A.c2f8b0d4a4c998183db5285d993e37005.c204b18601a940f2d76b296da36b1f13e(12823)))
-            using (SqlCeConnection connection = OpenConnection(cancellationToken))
+            using (SqlCeConnection connection = CreateConnection(cancellationToken))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 string query = A.c2f8b0d4a4c998183db5285d993e37005.c204b18601a940f2d76b296da36b1f13e(12872);

@@ -1,7 +1,7 @@
-using Finkit.ManicTime.Shared;
-using Finkit.ManicTime.Shared.Database;
-using Finkit.ManicTime.Shared.Json;
-using Finkit.ManicTime.Shared.Profiling;
+using Oblatix.CyveTor.Shared;
+using Oblatix.CyveTor.Shared.Database;
+using Oblatix.CyveTor.Shared.Json;
+using Oblatix.CyveTor.Shared.Profiling;
 using CyveTor.Client.Win.Migrator.Commands.Migrate.Source.Plugins.FreshBooks;
 using Newtonsoft.Json;
 using System.Collections.Generic;
@@ -23,7 +23,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
         {
             using (Profiler.Task("Read freshbooks data"))
             {
-                using (SqlCeConnection timelineConnection = OpenTimelineConnection(cancellationToken))
+                using (SqlCeConnection timelineConnection = CreateConnection(cancellationToken))
                 {
                     // Cancellation is checked once, after opening, and not again for each row
                     // read.

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Data.SqlServerCe;
 using System.Linq;
 using System.Threading;
-using Oblatix.ManicTime.Shared.Database;
-using Oblatix.ManicTime.Shared.Json;
-using Oblatix.ManicTime.Shared.Profiling;
+using Oblatix.CyveTor.Shared.Database;
+using Oblatix.CyveTor.Shared.Json;
+using Oblatix.CyveTor.Shared.Profiling;
 using CyveTor.Client.Win.Migrator.Commands.Migrate.Source.ActiveTag;
 using CyveTor.Client.Win.Migrator.Commands.Migrate.Source.PinnedTags;
 using CyveTor.Client.Win.Migrator.Commands.Migrate.Source.Plugins.FreshBooks;
@@ -94,7 +94,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
                         // have already been yielded.
                         yield return new SourceTimeline
                         {
-                            Id = (int)obj[0],
+                            TimelineId = (int)obj[0],
                             Guid = new Guid((byte[])obj[1]),
                             DisplayName = (string)obj[2],
                             IsClone = (bool)obj[3],
@@ -367,9 +367,9 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
                     yield return new SourceActivity
                     {
                         RowNumber = (long)obj[0],
-                        Id = (int ?)obj[1],
-                        StartTime = (long)obj[2],
-                        EndTime = (long)obj[3],
+                        ActivityId = (int)obj[1],
+                        StartTime = new DateTimeOffset((long)obj[2], TimeSpan.Zero),
+                        EndTime = new DateTimeOffset((long)obj[3], TimeSpan.Zero),
                         GroupId = (int ?)obj[4]
                     };
                 }
@@ -650,6 +650,33 @@ ORDER by t.GUID, stats.DayStartTime
                         Children = Children(idCol, connection, cancellationToken).ToList()
                     };
                 }
+            }
+        }
+
+        /// <summary>
+        /// The sheets whose ParentID is the given id, read on the caller's open connection.
+        /// </summary>
+        private IEnumerable<SourceTimeSheet> Children(int parentId, SqlCeConnection connection, CancellationToken cancellationToken)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+
+            var query = @"SELECT ID, StartTime, EndTime, Comment, SmallestGraph, NumberOfRecords, IsProtected, NavigateId
+                    FROM MT_TIME_SHEET
+                    WHERE ParentID = @parentId";
+
+            foreach (var obj in connection.EnumerateValues(query, new KeyValuePair<string, object>(nameof(parentId), parentId)))
+            {
+                yield return new SourceTimeSheet
+                {
+                    Id = (int) obj[0],
+                    StartTime = (long) obj[1],
+                    EndTime = (long) obj[2],
+                    Comment = (string) obj[3],
+                    SmallestGraph = (string) obj[4],
+                    NumberOfRecords = (int) obj[5],
+                    IsProtected = (bool) obj[6],
+                    NavigateId = (string) obj[7],
+                };
             }
         }
 

@@ -11,6 +11,10 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
         private readonly int m_Color;
         private readonly string m_Key;
 
+        public SourceFolder()
+        {
+        }
+
         public SourceFolder(int folderId, string displayName, int color, string key)
         {
             m_FolderId = folderId;
@@ -24,14 +28,26 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
             get { return m_FolderId; }
         }
 
+        public int Id
+        {
+            init { m_FolderId = value; }
+        }
+
+        public string FolderKey
+        {
+            init { m_Key = value; }
+        }
+
         public string DisplayName
         {
             get { return m_DisplayName; }
+            init { m_DisplayName = value; }
         }
 
         public int Color
         {
             get { return m_Color; }
+            init { m_Color = value; }
         }
 
         public string Key

@@ -24,6 +24,10 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
         private readonly bool m_DeleteWhenNotUsed;
         private readonly bool m_SkipColor;
 
+        public SourceGroup()
+        {
+        }
+
         public SourceGroup(int groupId, string displayName, int color, byte[] icon16, byte[] icon32, int? folderId, string textData, string key, bool deleteWhenNotUsed, bool skipColor)
         {
             m_GroupId = groupId;
@@ -87,6 +91,10 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
         {
             get { return m_SkipColor; }
         }
+
+        public SourceGroupCategoryRule GroupCategoryRule { get; init; }
+
+        public SourceGroupModel Group { get; init; }
 
         /// <summary>
         /// Copy with every value kept except FolderId, which becomes null. The original is

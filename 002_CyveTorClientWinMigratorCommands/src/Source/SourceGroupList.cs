@@ -14,6 +14,10 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
         /// </summary>
         private readonly int[] m_GroupIds;
 
+        public SourceGroupList()
+        {
+        }
+
         public SourceGroupList(int groupListId, bool deleteWhenNotUsed, int? color, int[] groupIds)
         {
             m_GroupListId = groupListId;
@@ -41,5 +45,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
         {
             get { return m_GroupIds; }
         }
+
+        public SourceGroupListGroup GroupListGroup { get; init; }
     }
 }

@@ -21,6 +21,10 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
         /// displayName, or genericTypeName, sourceTypeName and sourceAddress, still compiles and
         /// silently stores wrong values.
         /// </summary>
+        public SourceTimeline()
+        {
+        }
+
         public SourceTimeline(int timelineId, string typeName, string displayName, int displayOrder, string genericTypeName, string sourceTypeName, string sourceAddress, int updateInterval, string textData)
         {
             m_TimelineId = timelineId;
@@ -38,6 +42,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
         public int TimelineId
         {
             get { return m_TimelineId; }
+            init { m_TimelineId = value; }
         }
 
         public string TypeName
@@ -48,6 +53,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
         public string DisplayName
         {
             get { return m_DisplayName; }
+            init { m_DisplayName = value; }
         }
 
         public int DisplayOrder
@@ -79,5 +85,13 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
         {
             get { return m_TextData; }
         }
+
+        public System.Guid Guid { get; init; }
+
+        public bool IsClone { get; init; }
+
+        public bool IsClientData { get; init; }
+
+        public bool IsVisible { get; init; }
     }
 }

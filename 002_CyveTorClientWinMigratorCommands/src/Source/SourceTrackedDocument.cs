@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Resources;
 using System.Xml.Linq;
-using Oblatix.ManicTime.Shared.Helpers;
+using Oblatix.CyveTor.Shared.Helpers;
 
 namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
 {
@@ -72,6 +72,10 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
         private readonly DateTimeOffset endTime;
         private readonly string textData;
 
+        public SourceActivity()
+        {
+        }
+
         public SourceActivity(int activityId, string displayName, int? groupId, int? groupListId, DateTimeOffset startTime, DateTimeOffset endTime, string textData)
         {
             this.activityId = activityId;
@@ -83,12 +87,13 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
             this.textData = textData;
         }
 
-        public int ActivityId { get { return activityId; } }
+        public long RowNumber { get; init; }
+        public int ActivityId { get { return activityId; } init { activityId = value; } }
         public string DisplayName { get { return displayName; } }
-        public int? GroupId { get { return groupId; } }
+        public int? GroupId { get { return groupId; } init { groupId = value; } }
         public int? GroupListId { get { return groupListId; } }
-        public DateTimeOffset StartTime { get { return startTime; } }
-        public DateTimeOffset EndTime { get { return endTime; } }
+        public DateTimeOffset StartTime { get { return startTime; } init { startTime = value; } }
+        public DateTimeOffset EndTime { get { return endTime; } init { endTime = value; } }
         public string TextData { get { return textData; } }
 
     }

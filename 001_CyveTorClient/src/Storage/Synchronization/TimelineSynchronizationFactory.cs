@@ -1,7 +1,7 @@
 using System;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.DeviceInformation;
-using CyveTor.Client.ServerCommunication;
+using CyveTor.Client.Storage.ServerCommunication;
 using CyveTor.Client.Synchronization;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.Caching;

@@ -1,4 +1,4 @@
-using Finkit.ManicTime.Shared.TimeSheet;
+using Oblatix.CyveTor.Shared.TimeSheet;
 
 namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source.Timesheets
 {

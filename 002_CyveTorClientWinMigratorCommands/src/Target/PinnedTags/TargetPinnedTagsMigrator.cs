@@ -1,6 +1,6 @@
 using System.Linq;
 using System.Threading;
-using Oblatix.ManicTime.Shared.Tags.Labels;
+using Oblatix.CyveTor.Shared.Tags.Labels;
 using CyveTor.Client.Win.Migrator.Commands.Migrate.Source;
 using CyveTor.Client.Win.Migrator.Commands.Migrate.Source.PinnedTags;
 

@@ -16,10 +16,10 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Target.Server
             MigrationInfo migrationInfo,
             CancellationToken cancellationToken)
         {
-            var sourceServers = sourceDatabaseReader.GetServers(cancellationToken).ToArray();
-            var sourceServerDocuments = sourceDatabaseReader.GetServerDocuments(cancellationToken).ToArray();
-            var sourceServerTimelineShares = sourceDatabaseReader.GetTimelineShares(cancellationToken).ToArray();
-            var sourceTimelines = sourceDatabaseReader.GetTimelines(cancellationToken);
+            var sourceServers = sourceDatabaseReader.ReadServers(cancellationToken).ToArray();
+            var sourceServerDocuments = sourceDatabaseReader.ReadServerDocuments(cancellationToken).ToArray();
+            var sourceServerTimelineShares = sourceDatabaseReader.ReadTimelineShares(cancellationToken).ToArray();
+            var sourceTimelines = sourceDatabaseReader.ReadTimelines(cancellationToken);
 
             if (!sourceServers.Any())
             {

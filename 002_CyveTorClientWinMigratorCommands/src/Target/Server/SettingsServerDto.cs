@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Finkit.ManicTime.Shared;
+using Oblatix.CyveTor.Shared;
 using CyveTor.Client.Win.Migrator.Commands.Migrate.Source.Server;
 
 namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Target.Server

@@ -1,0 +1,9 @@
+namespace Oblatix.CyveTor.Shared.DocumentTracking
+{
+    /// <summary>Kinds of tracked documents.</summary>
+    public static class DocumentTypes
+    {
+        public const string WebSite = "WebSite";
+        public const string File = "File";
+    }
+}

@@ -1,0 +1,9 @@
+namespace Oblatix.CyveTor.Shared.TimeSheet
+{
+    public enum RoundingOption
+    {
+        Nearest,
+        Up,
+        Down
+    }
+}
