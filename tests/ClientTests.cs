@@ -33,8 +33,8 @@ namespace CyveTor.Tests
         internal static DocumentDatabase NewDocumentDatabase() => new DocumentDatabase(Path.Combine(Path.GetTempPath(), $"client-{Guid.NewGuid():N}.db"));
 
         /// <summary>The factory as the client joins it, over the caller's parts.</summary>
-        internal static TimelineSynchronizationFactory Factory(FakeDevice device) =>
-            new TimelineSynchronizationFactory(device, new TimelineLockService(), device, device, new ServerHttpClientFactory(), new TimelineEnvironmentDatabase(NewDocumentDatabase()), device);
+        internal static TimelineSynchronizationFactory Factory(FakeDevice device, IServerTimelineSynchronizationErrorHandler? errorHandler = null) =>
+            new TimelineSynchronizationFactory(device, new TimelineLockService(), device, device, new ServerHttpClientFactory(), device.Environments, device, errorHandler);
 
         [Fact]
         public async Task SslCertificateExceptionsAreSavedAndStaleSavesRefused()

@@ -6,6 +6,7 @@ using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.DeviceInformation;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.Caching;
+using Shared.Storage.Timelines.Diagnostics;
 
 namespace CyveTor.Tests
 {
@@ -14,6 +15,7 @@ namespace CyveTor.Tests
     {
         public readonly ConcurrentDictionary<string, Timeline> Store = new ConcurrentDictionary<string, Timeline>();
         public readonly string EnvironmentId;
+        public readonly TimelineEnvironmentDatabase Environments = new TimelineEnvironmentDatabase(ClientTests.NewDocumentDatabase());
         public int Calls;
 
         public FakeDevice(string environmentId) => EnvironmentId = environmentId;
