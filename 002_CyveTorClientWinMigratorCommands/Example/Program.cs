@@ -20,17 +20,19 @@ reader.AssertPassword(ct);
 Print("Database settings", reader.GetDatabaseSettings(ct));
 var timelines = reader.GetTimelines(ct).ToArray();
 Print("Timelines", timelines);
+var folders = timelines.SelectMany(t => reader.GetFolders(t.TimelineId, ct)).ToArray();
+var activities = timelines.SelectMany(t => reader.GetActivities(t.TimelineId, ct)).ToArray();
 foreach (var timeline in timelines)
 {
-    Print($"Folders of timeline {timeline.TimelineId}", reader.GetFolders(timeline.TimelineId, ct));
     Console.WriteLine($"Activities of timeline {timeline.TimelineId}: {reader.CountActivities(timeline.TimelineId, ct)}");
-    Print($"Activities of timeline {timeline.TimelineId}", reader.GetActivities(timeline.TimelineId, ct));
 }
 
-var groupIds = reader.GetFolders(new[] { 10, 11 }, ct).Select(f => f.FolderId).ToArray();
-Print("Folders by key", reader.GetFolders(new[] { "folder-work", "folder-home" }, ct));
-Print("Groups", reader.GetGroups(new[] { 100, 101 }, ct));
-Print("Group lists", reader.GetGroupLists(new[] { 50, 51 }, ct));
+Print("Folders of the timelines", folders);
+Print("Activities in start order", activities);
+Print("Folders by id", reader.GetFolders(folders.Select(f => f.FolderId).Distinct().ToArray(), ct));
+Print("Folders by key", reader.GetFolders(folders.Select(f => f.Key).Distinct().ToArray(), ct));
+Print("Groups of the activities", reader.GetGroups(activities.Where(a => a.GroupId != null).Select(a => a.GroupId!.Value).Distinct().ToArray(), ct));
+Print("Group lists 50 and 51", reader.GetGroupLists(new[] { 50, 51 }, ct));
 Print("Group statistics", reader.GetGroupStatistics(ct));
 Print("Statistics groups", reader.GetStatisticsGroups(ct));
 Print("Top statistics", reader.TopStatisticses(ct));
