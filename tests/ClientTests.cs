@@ -68,7 +68,7 @@ namespace CyveTor.Tests
             public Task DeleteTagCombinationListAsync(int tagCombinationListId, CancellationToken cancellationToken) => throw new NotSupportedException();
         }
 
-        private static TagCombinationList List(int id, int timestamp) => new TagCombinationList(id, $"list {id}", new[] { new TagCombination(new[] { "a" }, null) }, new RandomSequence(timestamp, 0));
+        private static TagCombinationList List(int id, int timestamp) => new TagCombinationList(id, new[] { new TagCombination(new[] { "a" }, null) }, new RandomSequence(timestamp, 0));
 
         [Fact]
         public async Task TagCombinationCacheRefreshesWhenStaleAndKeepsTheNewestValue()

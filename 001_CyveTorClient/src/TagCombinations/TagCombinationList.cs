@@ -2,18 +2,16 @@ using CyveTor.Storage;
 
 namespace CyveTor.Client.TagCombinations
 {
-	/// <summary>A named list of tag combinations; its timestamp changes with each save.</summary>
+	/// <summary>A list of tag combinations; its timestamp changes with each save.</summary>
 	public class TagCombinationList
 	{
 		public int TagCombinationListId { get; }
-		public string Name { get; }
 		public TagCombination[] TagCombinations { get; }
 		public RandomSequence? Timestamp { get; }
 
-		public TagCombinationList(int tagCombinationListId, string name, TagCombination[] tagCombinations, RandomSequence? timestamp)
+		public TagCombinationList(int tagCombinationListId, TagCombination[] tagCombinations, RandomSequence? timestamp)
 		{
 			TagCombinationListId = tagCombinationListId;
-			Name = name;
 			TagCombinations = tagCombinations;
 			Timestamp = timestamp;
 		}
