@@ -77,10 +77,13 @@ namespace CyveTor.Tests
         private class ErrorHandler : IServerTimelineSynchronizationErrorHandler
         {
             public readonly List<string> TimelineKeys = new List<string>();
+            /// <summary>Set: the handler deletes the device's timeline, and the sync goes on.</summary>
+            public FakeDevice? DeletesFrom;
 
             public Task<TimeSpan?> HandleAsync(string timelineKey, CancellationToken cancellationToken)
             {
                 TimelineKeys.Add(timelineKey);
+                DeletesFrom?.Store.TryRemove(timelineKey, out _);
                 return Task.FromResult<TimeSpan?>(null);
             }
         }
@@ -103,7 +106,7 @@ namespace CyveTor.Tests
             var progress = new List<int>();
             await new TimelineSynchronizationService().SynchronizeAsync(
                 recorder ?? factory.CreateRemote(_server, timeline), factory.CreateLocal(timeline), factory.CreateHandler(_server, timeline),
-                direction, maxBatchSize, enableRemoteLocking, filter, () => errorHandler == null || errorHandler.TimelineKeys.Count == 0, progress.Add, Ct);
+                direction, maxBatchSize, enableRemoteLocking, filter, () => errorHandler == null || errorHandler.DeletesFrom != null || errorHandler.TimelineKeys.Count == 0, progress.Add, Ct);
             return progress;
         }
 
@@ -196,9 +199,11 @@ namespace CyveTor.Tests
         public async Task ChangedServerTimelineKeyReplacesTheReplica()
         {
             var device = new FakeDevice("device-a");
+            var handled = new FakeDevice("device-c");
             await SyncAsync(device);
             var oldKey = AddPrivateChanges(device, "p1").TimelineKey;
             await SyncAsync(device);
+            await SyncAsync(handled);
 
             await Remote(device).DeleteTimelineAsync(oldKey, Ct);
             var other = new FakeDevice("device-b");
@@ -210,6 +215,12 @@ namespace CyveTor.Tests
             var replica = device.Store.Values.Single();
             Assert.NotEqual(oldKey, replica.TimelineKey);
             Assert.Equal(new[] { "q1" }, replica.PublicChanges.Select(c => c.Data));
+
+            // With an error handler the states are read again after it, not paired with the old timeline.
+            var errorHandler = new ErrorHandler { DeletesFrom = handled };
+            await SyncAsync(handled, errorHandler: errorHandler);
+            Assert.Equal(new[] { oldKey }, errorHandler.TimelineKeys);
+            Assert.Equal(new[] { "q1" }, handled.Store.Values.Single().PublicChanges.Select(c => c.Data));
         }
 
         [Fact]

@@ -234,7 +234,7 @@ namespace CyveTor.Client
 								}
 
 								var newRemoteState = newRemoteChanges.TimelineSynchronizationState;
-								if (!IsGarbageCollectedChangeIdValid(states.Local.LastPublicChangeId, states.Remote.LastGarbageCollectedChangeId))
+								if (!IsGarbageCollectedChangeIdValid(states.Local.LastPublicChangeId, newRemoteState.LastGarbageCollectedChangeId))
 								{
 									throw new TimelineSynchronizationException("Remote last garbage collected change ID has moved beyond last local public change ID.");
 								}
@@ -301,7 +301,7 @@ namespace CyveTor.Client
 								}
 
 								var newLocalState = newLocalChanges.TimelineSynchronizationState;
-								if (!IsGarbageCollectedChangeIdValid(states.Remote.LastPublicChangeId, states.Local.LastGarbageCollectedChangeId))
+								if (!IsGarbageCollectedChangeIdValid(states.Remote.LastPublicChangeId, newLocalState.LastGarbageCollectedChangeId))
 								{
 									throw new TimelineSynchronizationException("Local last garbage collected change ID has moved beyond last remote public change ID.");
 								}

@@ -76,7 +76,8 @@ namespace CyveTor.Client.Storage.Synchronization
                     }
                     else
                     {
-                        retryDelay = await _errorHandler.HandleAsync(localState.TimelineKey, cancellationToken).ConfigureAwait(false);
+                        // Read the states again once the handler has had its say: the local timeline may be gone or changed.
+                        retryDelay = await _errorHandler.HandleAsync(localState.TimelineKey, cancellationToken).ConfigureAwait(false) ?? TimeSpan.Zero;
                     }
                 }
 
