@@ -96,7 +96,7 @@ namespace CyveTor.Tests
             Assert.Equal(new[] { (Timeline2, "project-a") }, reader.GetGroupStatisticsGroup(Ct).Select(s => (s.TimelineGuid, s.GroupKey)));
             Assert.Equal(new[] { (Timeline1, "project-a", 300L) }, reader.GetStatisticsGroups(Ct).Select(s => (s.TimelineGuid, s.GroupKey, s.DayStartTime)));
             Assert.Equal(new[] { (1, 10, "Applications", (int?)10), (2, 5, "Documents", null) }, reader.TopStatisticses(Ct).Select(s => (s.TopStatisticsId, s.TopCount, s.TopType, s.FolderId)));
-            Assert.Equal(new[] { (1, "And"), (2, "Or") }, reader.GroupStatisticses(Ct).Select(s => (s.GroupStatisticsId, s.Operator)));
+            Assert.Equal(new[] { (1, "And", "rule-a"), (2, "Or", "rule-b") }, reader.GroupStatisticses(Ct).Select(s => (s.GroupStatisticsId, s.Operator, s.MatchingRules)));
             Assert.Equal(new[] { (1, 1, (int?)100, (int?)null), (2, 2, null, 10) }, reader.GroupStatisticsGroups(Ct).Select(s => (s.GroupStatisticsGroupId, s.GroupStatisticsId, s.GroupId, s.FolderId)));
             Assert.Equal(new[] { ("Work time", true, (int?)1), ("Idle", false, null) }, reader.EnumerateStatistics(Ct).Select(s => (s.Name, s.IsVisible, s.TimelineId)));
             Assert.Equal(new[] { ("Daily", (int?)null, 77, (int?)1), ("Weekly", 3, 78, null) }, reader.EnumerateStatisticsGrops(Ct).Select(s => (s.Name, s.GraphType, s.UpdatedTimestamp, s.TimelineId)));

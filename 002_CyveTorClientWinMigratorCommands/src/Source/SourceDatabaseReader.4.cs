@@ -66,6 +66,7 @@ FROM GroupStatistics";
                     {
                         GroupStatisticsId = values[0].AsInt32(),
                         Operator = values[1].AsString(),
+                        MatchingRules = values[2].AsString(),
                     };
                 }
             }

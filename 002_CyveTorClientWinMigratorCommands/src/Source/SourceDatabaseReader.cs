@@ -31,11 +31,11 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
         public SourceDatabaseReader(string databasePath, string databasePassword)
         {
             _connectionString = string.Format(
-                "Data Source=\"{0}\"; Persist Security Info=False;",
+                "Data Source=\"{0}\"{1}; Persist Security Info=False;",
                 databasePath,
                 string.IsNullOrEmpty(databasePassword)
                     ? string.Empty
-                    : string.Format(", Password='{0}'", databasePassword));
+                    : string.Format("; Password='{0}'", databasePassword));
         }
 
         /// <summary>
@@ -1065,7 +1065,15 @@ ORDER by t.GUID, stats.DayStartTime
                 cancellationToken.ThrowIfCancellationRequested();
 
                 var connection = new SqlCeConnection(_connectionString);
-                connection.Open();
+                try
+                {
+                    connection.Open();
+                }
+                catch
+                {
+                    connection.Dispose();
+                    throw;
+                }
 
                 return connection;
             }

@@ -25,6 +25,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source.Statistics
         public long Duration { get; set; }
         public int GroupStatisticsId { get; set; }
         public string Operator { get; set; }
+        public string MatchingRules { get; set; }
     }
 
     public class SourceDbGroupStatisticsGroup
