@@ -20,7 +20,7 @@ using Shared.Storage.Timelines.Diagnostics;
 
 if (args.Length < 3)
 {
-    Console.Error.WriteLine("usage: dotnet run --project 001_CyveTorClient/Example -- SERVER_URL USERNAME PASSWORD");
+    Console.Error.WriteLine("usage: dotnet run --project CyveTorClient/Example -- SERVER_URL USERNAME PASSWORD");
     return 1;
 }
 

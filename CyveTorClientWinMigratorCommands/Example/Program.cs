@@ -8,7 +8,7 @@ using Newtonsoft.Json;
 
 if (args.Length < 1)
 {
-    Console.Error.WriteLine("usage: dotnet run --project 002_CyveTorClientWinMigratorCommands/Example -- OLD_DATABASE_FILE [PASSWORD]");
+    Console.Error.WriteLine("usage: dotnet run --project CyveTorClientWinMigratorCommands/Example -- OLD_DATABASE_FILE [PASSWORD]");
     return 1;
 }
 
