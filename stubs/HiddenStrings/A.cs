@@ -1,4 +1,4 @@
-// Stand-in for the obfuscator's hidden-string table that SourceDatabaseReader.2.cs and .7.cs read
+// Stand-in for the obfuscator's hidden-string table that SourceDatabaseReader.Timelines.cs and .Servers.cs read
 // their SQL and profiler names from. The table can't be had and is not decoded: every lookup throws,
 // naming the hidden string's number, so those readers compile but cannot run.
 using System;
