@@ -12,7 +12,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
     {
         public IEnumerable<SourceGroup> ReadGroups(int[] groupIds, CancellationToken cancellationToken)
         {
-            using (Profiler.Task("SourceDatabaseReader.ReadGroups", null))
+            using (Profiler.Task("SourceDatabaseReader.ReadGroups"))
             using (var conn = CreateConnection(cancellationToken))
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -33,7 +33,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
 
         public IEnumerable<SourceFolder> ReadFolders(string[] groupKeys, CancellationToken cancellationToken)
         {
-            using (Profiler.Task("SourceDatabaseReader.ReadFolders", null))
+            using (Profiler.Task("SourceDatabaseReader.ReadFolders"))
             using (var conn = CreateConnection(cancellationToken))
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -53,7 +53,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
 
         public IEnumerable<SourceGroup> ReadGroups(string[] groupKeys, CancellationToken cancellationToken)
         {
-            using (Profiler.Task("SourceDatabaseReader.ReadGroups", null))
+            using (Profiler.Task("SourceDatabaseReader.ReadGroups"))
             using (var conn = CreateConnection(cancellationToken))
             {
                 cancellationToken.ThrowIfCancellationRequested();

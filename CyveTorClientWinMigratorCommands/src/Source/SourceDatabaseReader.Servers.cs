@@ -26,7 +26,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
                 // The token is checked once after opening, not between rows.
                 cancellationToken.ThrowIfCancellationRequested();
                 string query = A.c2f8b0d4a4c998183db5285d993e37005.c204b18601a940f2d76b296da36b1f13e(12418);
-                foreach (object[] values in ((IDbConnection)connection).EnumerateValues(query))
+                foreach (object[] values in connection.EnumerateValues(query))
                 {
                     // Indices follow the column order of the query, so changing its select list
                     // means changing these. The enum cast does no range check, so an unknown
@@ -51,7 +51,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 string query = A.c2f8b0d4a4c998183db5285d993e37005.c204b18601a940f2d76b296da36b1f13e(12673);
-                foreach (object[] values in ((IDbConnection)connection).EnumerateValues(query))
+                foreach (object[] values in connection.EnumerateValues(query))
                 {
                     // The first column holds the whole document as JSON.
                     SourceServerDocument document = JsonConvert.DeserializeObject<SourceServerDocument>(values[0].ToString(), JsonSettings.Default);
@@ -69,7 +69,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 string query = A.c2f8b0d4a4c998183db5285d993e37005.c204b18601a940f2d76b296da36b1f13e(12872);
-                foreach (object[] values in ((IDbConnection)connection).EnumerateValues(query))
+                foreach (object[] values in connection.EnumerateValues(query))
                 {
                     // Indices follow the query's column order.
                     yield return new SourceTimelineShare

@@ -26,18 +26,17 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
     private IEnumerable<SourceTagShortcut> EnumerateTagShortcuts(
       CancellationToken cancellationToken)
     {
-      using (Profiler.Task("Read tagShortcuts from source database", (string) null))
+      using (Profiler.Task("Read tagShortcuts from source database"))
       {
-        using (SqlCeConnection sqlCeConnection = this.CreateConnection(cancellationToken))
+        using (SqlCeConnection connection = CreateConnection(cancellationToken))
         {
           // Cancellation is checked once here, before the query runs. Rows are not checked one by
           // one in this method.
           cancellationToken.ThrowIfCancellationRequested();
           string sql = "SELECT value from KeyValue where section = 'ClientTagSpeedKeys'";
-          foreach (object[] objArray in ((IEnumerable<object[]>) ((IDbConnection) sqlCeConnection).EnumerateValues(sql, new KeyValuePair<string, object>[0])))
+          foreach (object[] values in connection.EnumerateValues(sql))
           {
-            string str = objArray[0].AsString();
-            yield return JsonConvert.DeserializeObject<SourceTagShortcut>(str, JsonSettings.Default);
+            yield return JsonConvert.DeserializeObject<SourceTagShortcut>(values[0].AsString(), JsonSettings.Default);
           }
         }
       }
@@ -46,21 +45,20 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
     private IEnumerable<SourceTagSourceInstanceDocument> EnumerateTagSourceInstanceDocuments(
       CancellationToken cancellationToken)
     {
-      using (Profiler.Task("Read tagSourceInstanceDocuments from source database", (string) null))
+      using (Profiler.Task("Read tagSourceInstanceDocuments from source database"))
       {
-        using (SqlCeConnection sqlCeConnection = this.CreateConnection(cancellationToken))
+        using (SqlCeConnection connection = CreateConnection(cancellationToken))
         {
           cancellationToken.ThrowIfCancellationRequested();
           // Deleted instances are skipped here, but the cache query has no such filter.
           string sql = "SELECT Document, DocumentId FROM TagSourceInstance WHERE IsDeleted = 0";
-          foreach (object[] objArray in ((IEnumerable<object[]>) ((IDbConnection) sqlCeConnection).EnumerateValues(sql, new KeyValuePair<string, object>[0])))
+          foreach (object[] values in connection.EnumerateValues(sql))
           {
-            string str = objArray[0].AsString();
-            SourceTagSourceInstanceDocument sourceTagSourceInstanceDocument = JsonConvert.DeserializeObject<SourceTagSourceInstanceDocument>(str, JsonSettings.Default);
+            SourceTagSourceInstanceDocument document = JsonConvert.DeserializeObject<SourceTagSourceInstanceDocument>(values[0].AsString(), JsonSettings.Default);
             // The id comes from the table column and is set after deserializing, so it replaces
             // any id value the JSON held.
-            sourceTagSourceInstanceDocument.DocumentId = objArray[1].AsInt32();
-            yield return sourceTagSourceInstanceDocument;
+            document.DocumentId = values[1].AsInt32();
+            yield return document;
           }
         }
       }
@@ -69,17 +67,17 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
     private IEnumerable<SourceTagSourceInstanceCacheDocument> EnumerateTagSourceInstanceCacheDocuments(
       CancellationToken cancellationToken)
     {
-      using (Profiler.Task("Read tagSourceInstanceCacheDocuments from source database", (string) null))
+      using (Profiler.Task("Read tagSourceInstanceCacheDocuments from source database"))
       {
-        using (SqlCeConnection sqlCeConnection = this.CreateConnection(cancellationToken))
+        using (SqlCeConnection connection = CreateConnection(cancellationToken))
         {
           cancellationToken.ThrowIfCancellationRequested();
           string sql = "SELECT Document, TagSourceInstanceId FROM TagSourceInstanceCache";
-          foreach (object[] objArray in ((IEnumerable<object[]>) ((IDbConnection) sqlCeConnection).EnumerateValues(sql, new KeyValuePair<string, object>[0])))
+          foreach (object[] values in connection.EnumerateValues(sql))
           {
-            SourceTagSourceInstanceCacheDocument instanceCacheDocument = JsonConvert.DeserializeObject<SourceTagSourceInstanceCacheDocument>(objArray[0].ToString(), JsonSettings.Default);
+            SourceTagSourceInstanceCacheDocument instanceCacheDocument = JsonConvert.DeserializeObject<SourceTagSourceInstanceCacheDocument>(values[0].ToString(), JsonSettings.Default);
             // The instance id comes from the column, overriding any value the JSON held.
-            instanceCacheDocument.TagSourceInstanceId = objArray[1].AsInt32();
+            instanceCacheDocument.TagSourceInstanceId = values[1].AsInt32();
             yield return instanceCacheDocument;
           }
         }

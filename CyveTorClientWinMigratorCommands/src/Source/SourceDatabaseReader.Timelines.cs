@@ -12,50 +12,47 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
     {
         public IEnumerable<SourceTimeline> ReadTimelines(CancellationToken cancellationToken)
         {
-            using (Profiler.Task(A.c2f8b0d4a4c998183db5285d993e37005.c204b18601a940f2d76b296da36b1f13e(8315), null))
-            using (SqlCeConnection sqlCeConnection = CreateConnection(cancellationToken))
+            using (Profiler.Task(A.c2f8b0d4a4c998183db5285d993e37005.c204b18601a940f2d76b296da36b1f13e(8315)))
+            using (SqlCeConnection connection = CreateConnection(cancellationToken))
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                foreach (object[] array in ((IDbConnection)sqlCeConnection).EnumerateValues(A.c2f8b0d4a4c998183db5285d993e37005.c204b18601a940f2d76b296da36b1f13e(8354), new KeyValuePair<string, object>[0]))
+                foreach (object[] values in connection.EnumerateValues(A.c2f8b0d4a4c998183db5285d993e37005.c204b18601a940f2d76b296da36b1f13e(8354)))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
-                    yield return new SourceTimeline(array[0].AsInt32(), array[1].AsString(null), array[2].AsString(null), array[3].AsInt32(), array[4].AsString(null), array[5].AsString(null), array[6].AsString(null), array[7].AsInt32(), array[8].AsString(null));
+                    yield return new SourceTimeline(values[0].AsInt32(), values[1].AsString(), values[2].AsString(), values[3].AsInt32(), values[4].AsString(), values[5].AsString(), values[6].AsString(), values[7].AsInt32(), values[8].AsString());
                 }
             }
-            yield break;
         }
 
         public IEnumerable<SourceFolder> EnumerateFolders(int timelineId, CancellationToken cancellationToken)
         {
-            using (Profiler.Task(A.c2f8b0d4a4c998183db5285d993e37005.c204b18601a940f2d76b296da36b1f13e(8680), null))
-            using (SqlCeConnection sqlCeConnection = CreateConnection(cancellationToken))
+            using (Profiler.Task(A.c2f8b0d4a4c998183db5285d993e37005.c204b18601a940f2d76b296da36b1f13e(8680)))
+            using (SqlCeConnection connection = CreateConnection(cancellationToken))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 string query = string.Format(A.c2f8b0d4a4c998183db5285d993e37005.c204b18601a940f2d76b296da36b1f13e(8715), timelineId);
-                foreach (object[] array in ((IDbConnection)sqlCeConnection).EnumerateValues(query, new KeyValuePair<string, object>[0]))
+                foreach (object[] values in connection.EnumerateValues(query))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
-                    yield return new SourceFolder(array[0].AsInt32(), array[1].AsString(null), array[2].AsInt32(), array[3].AsString(null));
+                    yield return new SourceFolder(values[0].AsInt32(), values[1].AsString(), values[2].AsInt32(), values[3].AsString());
                 }
             }
-            yield break;
         }
 
         public IEnumerable<SourceFolder> EnumerateFolders(int[] folderListIds, CancellationToken cancellationToken)
         {
-            using (Profiler.Task(A.c2f8b0d4a4c998183db5285d993e37005.c204b18601a940f2d76b296da36b1f13e(8680), null))
-            using (SqlCeConnection sqlCeConnection = CreateConnection(cancellationToken))
+            using (Profiler.Task(A.c2f8b0d4a4c998183db5285d993e37005.c204b18601a940f2d76b296da36b1f13e(8680)))
+            using (SqlCeConnection connection = CreateConnection(cancellationToken))
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                string arg = string.Join(A.c2f8b0d4a4c998183db5285d993e37005.c204b18601a940f2d76b296da36b1f13e(1605), (IEnumerable<int>)folderListIds);
-                string query = string.Format(A.c2f8b0d4a4c998183db5285d993e37005.c204b18601a940f2d76b296da36b1f13e(8871), arg);
-                foreach (object[] array in ((IDbConnection)sqlCeConnection).EnumerateValues(query, new KeyValuePair<string, object>[0]))
+                string joinedFolderListIds = string.Join(A.c2f8b0d4a4c998183db5285d993e37005.c204b18601a940f2d76b296da36b1f13e(1605), folderListIds);
+                string query = string.Format(A.c2f8b0d4a4c998183db5285d993e37005.c204b18601a940f2d76b296da36b1f13e(8871), joinedFolderListIds);
+                foreach (object[] values in connection.EnumerateValues(query))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
-                    yield return new SourceFolder(array[0].AsInt32(), array[1].AsString(null), array[2].AsInt32(), array[3].AsString(null));
+                    yield return new SourceFolder(values[0].AsInt32(), values[1].AsString(), values[2].AsInt32(), values[3].AsString());
                 }
             }
-            yield break;
         }
     }
 }
