@@ -62,11 +62,9 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
                         return null;
                     }
 
-                    var databaseSettings = JsonConvert.DeserializeObject<SourceDatabaseSettings>(
+                    return JsonConvert.DeserializeObject<SourceDatabaseSettings>(
                         json,
                         JsonSettings.Default);
-
-                    return databaseSettings;
                 }
             }
         }
@@ -636,10 +634,10 @@ ORDER by t.GUID, stats.DayStartTime
                 {
                     // The id is kept in a local because it is used both for the sheet and to look
                     // up its children.
-                    var idCol = (int) obj[0];
+                    var id = (int) obj[0];
                     yield return new SourceTimeSheet
                     {
-                        Id = idCol,
+                        Id = id,
                         StartTime = (long) obj[1],
                         EndTime = (long) obj[2],
                         Comment = (string) obj[3],
@@ -647,7 +645,7 @@ ORDER by t.GUID, stats.DayStartTime
                         NumberOfRecords = (int) obj[5],
                         IsProtected = (bool) obj[6],
                         NavigateId = (string) obj[7],
-                        Children = Children(idCol, connection, cancellationToken).ToList()
+                        Children = Children(id, connection, cancellationToken).ToList()
                     };
                 }
             }
@@ -753,11 +751,9 @@ ORDER by t.GUID, stats.DayStartTime
                         return null;
                     }
 
-                    var databaseSettings = JsonConvert.DeserializeObject<SourceLastActiveTagController>(
+                    return JsonConvert.DeserializeObject<SourceLastActiveTagController>(
                         json,
                         JsonSettings.Default);
-
-                    return databaseSettings;
                 }
             }
         }
@@ -780,11 +776,9 @@ ORDER by t.GUID, stats.DayStartTime
                         return null;
                     }
 
-                    var databaseSettings = JsonConvert.DeserializeObject<SourceLastStopwatchTag>(
+                    return JsonConvert.DeserializeObject<SourceLastStopwatchTag>(
                         json,
                         JsonSettings.Default);
-
-                    return databaseSettings;
                 }
             }
         }
@@ -807,11 +801,9 @@ ORDER by t.GUID, stats.DayStartTime
                         return null;
                     }
 
-                    var databaseSettings = JsonConvert.DeserializeObject<SourceLastTimerDurations>(
+                    return JsonConvert.DeserializeObject<SourceLastTimerDurations>(
                         json,
                         JsonSettings.Default);
-
-                    return databaseSettings;
                 }
             }
         }
@@ -833,11 +825,9 @@ ORDER by t.GUID, stats.DayStartTime
                         return null;
                     }
 
-                    var databaseSettings = JsonConvert.DeserializeObject<SourceLastPomodoroTag>(
+                    return JsonConvert.DeserializeObject<SourceLastPomodoroTag>(
                         json,
                         JsonSettings.Default);
-
-                    return databaseSettings;
                 }
             }
         }
@@ -860,11 +850,9 @@ ORDER by t.GUID, stats.DayStartTime
                         return null;
                     }
 
-                    var databaseSettings = JsonConvert.DeserializeObject<SourceRecentSearches>(
+                    return JsonConvert.DeserializeObject<SourceRecentSearches>(
                         json,
                         JsonSettings.Default);
-
-                    return databaseSettings;
                 }
             }
         }
@@ -887,11 +875,9 @@ ORDER by t.GUID, stats.DayStartTime
                         return null;
                     }
 
-                    var databaseSettings = JsonConvert.DeserializeObject<SourceQuickBooksExportSettings>(
+                    return JsonConvert.DeserializeObject<SourceQuickBooksExportSettings>(
                         json,
                         JsonSettings.Default);
-
-                    return databaseSettings;
                 }
             }
         }

@@ -16,15 +16,15 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
         private readonly int m_UpdateInterval;
         private readonly string m_TextData;
 
+        public SourceTimeline()
+        {
+        }
+
         /// <summary>
         /// Nine positional arguments, mostly strings next to each other. Swapping typeName and
         /// displayName, or genericTypeName, sourceTypeName and sourceAddress, still compiles and
         /// silently stores wrong values.
         /// </summary>
-        public SourceTimeline()
-        {
-        }
-
         public SourceTimeline(int timelineId, string typeName, string displayName, int displayOrder, string genericTypeName, string sourceTypeName, string sourceAddress, int updateInterval, string textData)
         {
             m_TimelineId = timelineId;
