@@ -125,11 +125,11 @@ namespace CyveTor.Client
 						$"{nameof(TimelineSynchronizationService)}.DoSynchronize.Loop",
 						states.Local.TimelineKey))
 					{
-						var currentState = states.GetProgress(synchronizationDirection);
-						if (currentState != currentProgress)
+						var newProgress = states.GetProgress(synchronizationDirection);
+						if (newProgress != currentProgress)
 						{
-							progress(currentState);
-							currentProgress = currentState;
+							progress(newProgress);
+							currentProgress = newProgress;
 						}
 
 						// Equal change ids
@@ -371,10 +371,10 @@ namespace CyveTor.Client
 			}
 		}
 
-		private bool IsGarbageCollectedChangeIdValid(CyveTor.Storage.RandomSequence? targetLastChangeId, CyveTor.Storage.RandomSequence? sourceLastLocalGarbageCollectedChangeId) =>
+		private bool IsGarbageCollectedChangeIdValid(CyveTor.Storage.RandomSequence? targetLastChangeId, CyveTor.Storage.RandomSequence? sourceLastGarbageCollectedChangeId) =>
 			targetLastChangeId == null
-				|| sourceLastLocalGarbageCollectedChangeId == null
-				|| Equals(sourceLastLocalGarbageCollectedChangeId, targetLastChangeId)
-				|| sourceLastLocalGarbageCollectedChangeId.Sequence < targetLastChangeId.Sequence;
+				|| sourceLastGarbageCollectedChangeId == null
+				|| Equals(sourceLastGarbageCollectedChangeId, targetLastChangeId)
+				|| sourceLastGarbageCollectedChangeId.Sequence < targetLastChangeId.Sequence;
 	}
 }

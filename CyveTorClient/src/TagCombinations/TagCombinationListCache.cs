@@ -111,7 +111,7 @@ namespace CyveTor.Client.TagCombinations
 		/// Forwards the value update notification to configured update observer.
 		/// </summary>
 		private void OnCachedUpdated(CachedValueUpdated<int, TagCombinationList> value) =>
-			System.Threading.Tasks.Task.Run(() => _tagCombinationListCacheUpdatedObserver.OnNext(value));
+			Task.Run(() => _tagCombinationListCacheUpdatedObserver.OnNext(value));
 
 		public void Dispose()
 		{

@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Oblatix.CyveTor.Shared.Profiling;
 using CyveTor.Storage;
 using Shared.Storage.DocumentDb;
@@ -33,7 +34,7 @@ namespace CyveTor.Client.Storage.SslCertificates
                         }));
         }
 
-        public async System.Threading.Tasks.Task<SslCertificateException> GetAsync(string certificateThumbprint, CancellationToken cancellationToken)
+        public async Task<SslCertificateException> GetAsync(string certificateThumbprint, CancellationToken cancellationToken)
         {
             using (Profiler.Task("SslCertificateExceptionDatabase.Get"))
             {
@@ -43,7 +44,7 @@ namespace CyveTor.Client.Storage.SslCertificates
             }
         }
 
-        public async System.Threading.Tasks.Task<SslCertificateException> SaveAsync(SslCertificateException sslCertificateException, CancellationToken cancellationToken)
+        public async Task<SslCertificateException> SaveAsync(SslCertificateException sslCertificateException, CancellationToken cancellationToken)
         {
             using (Profiler.Task("SslCertificateExceptionDatabase.Save"))
             {

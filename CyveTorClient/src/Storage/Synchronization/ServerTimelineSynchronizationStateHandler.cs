@@ -88,7 +88,7 @@ namespace CyveTor.Client.Storage.Synchronization
                         remoteState.TimelineName,
                         remoteState.SchemaType,
                         remoteState.HomeEnvironment,
-                        (int?)remoteState.LastPublicChangeId?.Sequence,
+                        remoteState.LastPublicChangeId?.Sequence,
                         cancellationToken).ConfigureAwait(false);
                 }
 
