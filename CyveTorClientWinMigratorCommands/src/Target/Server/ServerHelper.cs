@@ -41,7 +41,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Target.Server
                                 .Where(x => x.ServerId == sourceServer.ServerId)
                                 .Select(x => sourceTimelines.Single(y => x.TimelineId == y.TimelineId))
                                 .ToArray(),
-                            IsMain: sourceServer == mainServer, 
+                            isMain: sourceServer == mainServer, 
                             passwordEncryptor);
                         migrationInfo.SourceServerIdToTargetServerIdMap.Add(sourceServer.ServerId, settingsServerDto.Id);
                         return settingsServerDto;
@@ -53,7 +53,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Target.Server
             SourceServer sourceServer, 
             SourceServerDocument? sourceServerDocument,
             SourceTimeline[] timelines,
-            bool IsMain,
+            bool isMain,
             IPasswordEncryptor passwordEncryptor)
         {
             bool isAccessToken = sourceServer.Password.StartsWith("<access-token>");
@@ -70,11 +70,11 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Target.Server
 
             return new SettingsServerDto
             {
-                Id = IsMain ? null : sourceServer.Url,
+                Id = isMain ? null : sourceServer.Url,
                 Username = string.IsNullOrEmpty(sourceServer.Username) ? null : sourceServer.Username,
                 AccessToken = isAccessToken ? password : null,
                 Password = isAccessToken ? null : password,
-                ApproveTagsType = IsMain && sourceServer.ApproveServerTagsType == ApproveServerTagsType.Strict
+                ApproveTagsType = isMain && sourceServer.ApproveServerTagsType == ApproveServerTagsType.Strict
                     ? null
                     : SettingsServerDto.ApproveServerTagsTypeMap.GetBySecondOrDefault(
                         sourceServer.ApproveServerTagsType),
